@@ -51,7 +51,7 @@ public sealed class AudienceGateMiddleware(RequestDelegate next)
 
         // A network failure counts only when the request was marked as having started the sign-in
         // redirect. Otherwise network errors from app code propagate.
-        return context.Items.ContainsKey("B3.Identity.Client.SignInRefusal.SignInRedirectStarted")
+        return context.Items.ContainsKey("TELTATRO.Identity.Client.SignInRefusal.SignInRedirectStarted")
             && IsNetworkFailure(exception);
     }
 

@@ -1,4 +1,4 @@
-using B3.Common.Logging;
+using TELTATRO.Common.Logging;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 

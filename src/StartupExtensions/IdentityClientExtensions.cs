@@ -453,6 +453,7 @@ namespace TELTATRO.Identity.Client.StartupExtensions
                 var userQueries = sp.GetRequiredService<IIdentityUserQueries>();
                 return new KeycloakRoleQueries(httpClient, config, logger, userQueries);
             });
+            services.AddScoped<IIdentityCompositeRoleQueries>(sp => (IIdentityCompositeRoleQueries)sp.GetRequiredService<IIdentityRoleQueries>());
 
             return services;
         }

@@ -126,4 +126,12 @@ internal static class KeycloakAdminURLBuilder
   {
     return $"{OrganizationMembers(baseURL, orgID)}/{userID}";
   }
+
+  /// <summary>
+  /// The user's newest LOGIN event only: events come newest first, and max=1 keeps one.
+  /// </summary>
+  public static string UserLoginEvents(string baseURL, string userID)
+  {
+    return $"{baseURL}/events?type=LOGIN&user={Uri.EscapeDataString(userID)}&max=1";
+  }
 }

@@ -31,10 +31,10 @@ public class KeycloakAudienceUserCommands : IIdentityAudienceUserCommands
         // RoleGrantFailed.
         var (role, organizationID) = await Resolve(request.AudienceRoleName, request.TenantCode);
         if (role == null) return new(AudienceUserOutcome.RoleGrantFailed, null, false);
-        if (organizationID == null) return new(AudienceUserOutcome.MembershipFailed, null, false);
+        if (organizationID == null) return new(AudienceUserOutcome.TeamMembershipFailed, null, false);
 
         var created = await CreateUser(request.User);
-        // AccountExists and UserCreationFailed pass straight through, since no account was made
+        // AccountAlreadyExists and UserCreationFailed pass straight through, since no account was made
         // and nothing needs deleting.
         if (created.Outcome != AudienceUserOutcome.Created) return created;
         var user = created.User!;
@@ -42,7 +42,7 @@ public class KeycloakAudienceUserCommands : IIdentityAudienceUserCommands
         // Membership is added before the role grant, and either failure deletes the user created
         // above.
         if (!await AddMember(user.ID, organizationID))
-            return await DeleteAfterFailure(AudienceUserOutcome.MembershipFailed, user);
+            return await DeleteAfterFailure(AudienceUserOutcome.TeamMembershipFailed, user);
         if (!await GrantRole(user.ID, role))
             return await DeleteAfterFailure(AudienceUserOutcome.RoleGrantFailed, user);
 
@@ -130,7 +130,7 @@ public class KeycloakAudienceUserCommands : IIdentityAudienceUserCommands
         using HttpResponseMessage response = await Send(_client.PostAsync(KeycloakAdminURLBuilder.Users(_baseURL), Json(body)));
         // 409 means the username or email is taken. Nothing was created, so no cleanup follows.
         if (response.StatusCode == HttpStatusCode.Conflict)
-            return new(AudienceUserOutcome.AccountExists, null, false);
+            return new(AudienceUserOutcome.AccountAlreadyExists, null, false);
         if (!response.IsSuccessStatusCode)
         {
             _errorLogger.AddToErrorLog($"Keycloak audience user creation failed: {response.StatusCode} — {await response.Content.ReadAsStringAsync()}");

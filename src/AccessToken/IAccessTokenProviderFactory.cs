@@ -1,0 +1,5 @@
+namespace TELTATRO.Identity.Client.AccessToken;
+
+public interface IAccessTokenProviderFactory
+{
+}

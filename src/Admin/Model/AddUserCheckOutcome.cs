@@ -1,0 +1,9 @@
+namespace TELTATRO.Identity.Client.Admin.Model;
+
+public enum AddUserCheckOutcome
+{
+  NoAccount,
+  HiddenAccount,
+  AlreadyMember,
+  Restorable
+}

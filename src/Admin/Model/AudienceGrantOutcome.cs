@@ -1,0 +1,8 @@
+namespace TELTATRO.Identity.Client.Admin.Model;
+
+public enum AudienceGrantOutcome
+{
+  Granted,
+  MembershipFailed,
+  RoleGrantFailed
+}

@@ -1,0 +1,9 @@
+namespace TELTATRO.Identity.Client.SignInRefusal;
+
+public enum SignInRefusalKind
+{
+    Failed,
+    Removed,
+    Audience,
+    Unavailable
+}
