@@ -12,6 +12,7 @@ using TELTATRO.Identity.Client.Admin.Model;
 using TELTATRO.Identity.Client.AudienceGrant;
 using TELTATRO.Identity.Client.Authorization;
 using TELTATRO.Identity.Client.StartupExtensions;
+using TELTATRO.Identity.Client.Token;
 using TELTATRO.Identity.Client.TokenHandlers;
 
 namespace TELTATRO.Identity.Client.Tests;
@@ -116,6 +117,16 @@ public sealed class ApiTests(StandIn standIn) : IClassFixture<StandIn>, IAsyncLi
         Assert.Equal("b3-admin", (await factory.CreateClient("admin").GetFromJsonAsync<WhoAmI>("/whoami"))!.Client);
     }
 
+    [Fact]
+    public async Task RefusedClientCredentials_ThrowWithTheStatus()
+    {
+        var config = standIn.Config();
+        config.ClientSecret = "wrong-secret";
+
+        var refused = await Assert.ThrowsAsync<HttpRequestException>(() => new ClientCredentialsTokenProvider(config).GetAccessToken());
+        Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+    }
+
     private IServiceScope CallingApp(string callerKey)
     {
         var services = new ServiceCollection();
@@ -161,7 +172,7 @@ public sealed class ApiTests(StandIn standIn) : IClassFixture<StandIn>, IAsyncLi
     public async Task AudienceGrantEndpoint_AnswersBadRequestForAUserIDThatIsNoGuid()
     {
         using var scope = CallingApp("portal-key");
-        var token = await scope.ServiceProvider.GetRequiredService<TELTATRO.Identity.Client.Token.ClientCredentialsTokenProvider>().GetAccessToken();
+        var token = await scope.ServiceProvider.GetRequiredService<ClientCredentialsTokenProvider>().GetAccessToken();
         using var http = new HttpClient { BaseAddress = new Uri(_apiURL), DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("Bearer", token) } };
 
         Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync("api/identity/audience-grants", new AudienceGrantRequest("not-a-guid"))).StatusCode);
