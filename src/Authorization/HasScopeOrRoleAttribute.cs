@@ -6,5 +6,4 @@ namespace TELTATRO.Identity.Client.Authorization;
 /// Admits a user holding the scope (Edit or View), the role, or a claim of that value from the
 /// authority: the policy is named after it, so ScopeOrRolePolicyProvider builds its requirement.
 /// </summary>
-[AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true, Inherited = true)]
 public class HasScopeOrRoleAttribute(string scopeOrRole) : AuthorizeAttribute(scopeOrRole);

@@ -406,8 +406,9 @@ namespace TELTATRO.Identity.Client.StartupExtensions
         ///   <item><see cref="AdminTokenProvider"/> (singleton) and
         ///         <see cref="AdminBearerTokenDelegatingHandler"/> (transient).</item>
         ///   <item>A named <c>"B3IdentityAdmin"</c> <c>HttpClient</c>.</item>
-        ///   <item><see cref="IIdentityUserQueries"/>, <see cref="IIdentityUserSignInQueries"/> and
-        ///         <see cref="IIdentityRoleQueries"/> scoped implementations backed by Keycloak.</item>
+        ///   <item><see cref="IIdentityUserQueries"/>, <see cref="IIdentityUserSignInQueries"/>,
+        ///         <see cref="IIdentityRoleQueries"/> and <see cref="IIdentityCompositeRoleQueries"/>
+        ///         scoped implementations backed by Keycloak.</item>
         /// </list>
         /// </remarks>
         /// <param name="services">The service collection.</param>
