@@ -73,6 +73,9 @@ public sealed class WebTests(StandIn standIn) : IClassFixture<StandIn>, IAsyncLi
         return await browser.Submit(login, new() { ["username"] = username, ["password"] = username + "-password" });
     }
 
+    private async Task<Dictionary<string, string>> SavedTokens(Browser browser) =>
+        System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>((await browser.Get(_appURL + "/tokens")).Html)!;
+
     [Fact]
     public async Task WebSignIn_SignsASeededUserInWithRolesTenantAndOnlyTheSavedTokens()
     {
@@ -82,7 +85,7 @@ public sealed class WebTests(StandIn standIn) : IClassFixture<StandIn>, IAsyncLi
         Assert.Equal((standIn.UserID("alice"), "Alice Adams", "acme", true), (home.Id, home.DisplayName, home.Tenant, home.Marked));
         Assert.Contains("portal-user", home.Roles);
         Assert.Equal(("acme", "acme-db"), (_session.Tenant?.Code, _session.DataStore?.Name));
-        var tokens = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>((await browser.Get(_appURL + "/tokens")).Html)!;
+        var tokens = await SavedTokens(browser);
         Assert.Equal(["access_token", "expires_at", "id_token", "refresh_token"], tokens.Keys.Order());
         Assert.Contains("\"preferred_username\":\"alice\"", (await browser.Get(_appURL + "/userinfo")).Html);
 
@@ -99,9 +102,8 @@ public sealed class WebTests(StandIn standIn) : IClassFixture<StandIn>, IAsyncLi
         try
         {
             await SignIn(browser, "dave");
-            string AccessToken(Page page) => System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(page.Html)!["access_token"];
-            var first = AccessToken(await browser.Get(_appURL + "/tokens"));
-            Assert.NotEqual(first, AccessToken(await browser.Get(_appURL + "/tokens")));
+            var first = (await SavedTokens(browser))["access_token"];
+            Assert.NotEqual(first, (await SavedTokens(browser))["access_token"]);
 
             lock (standIn.Realm.Sync)
                 standIn.Realm.Users.Single(u => u.Username == "dave").Enabled = false;
