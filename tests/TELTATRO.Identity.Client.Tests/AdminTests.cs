@@ -81,13 +81,14 @@ public class AdminTests(StandIn standIn) : IClassFixture<StandIn>
         Assert.Equal((true, null), await commands.RemoveUserRole(id, reporting.ID));
         Assert.Empty(await queries.GetUserRoles(id));
 
+        Assert.Equal((true, null), await commands.AddUserClaim(id, "team", "blue"));
         await commands.UpdateUser(new UserRecord { ID = id, LastName = "Fisher", Enabled = false, PhoneNumber = "+1 555 0199" });
         Assert.True(await queries.IsUserLocked(id));
         await commands.UnlockUser(id);
         Assert.False(await queries.IsUserLocked(id));
         await commands.SetEmail(id, "frank.fisher@example.com");
         await commands.SetPhoneNumber(id, "+1 555 0200");
-        Assert.Equal((true, null), await commands.AddUserClaim(id, "team", "blue"));
+        Assert.Equal(["blue"], (await queries.GetUser(id)).Attributes["team"]);
         var claims = await commands.UpdateUserProfile(id, new UserProfileUpdate { FirstName = "Franklin", Attributes = new() { ["team"] = "red" } });
         Assert.Equal(["phoneNumber=+1 555 0200", "team=red"], claims.Select(c => $"{c.ClaimType}={c.ClaimValue}").Order());
         await commands.RemoveUserClaim(id, "team");

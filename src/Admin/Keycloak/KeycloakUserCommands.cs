@@ -103,13 +103,12 @@ namespace TELTATRO.Identity.Client.Admin.Keycloak
             };
 
             // Attributes go into the body only when a phone number is given, and then the
-            // attributes object holds nothing but phoneNumber.
+            // stored attributes go with it, so the user's other attributes stay.
             if (user.PhoneNumber != null)
             {
-                body["attributes"] = new JObject
-                {
-                    ["phoneNumber"] = new JArray(user.PhoneNumber)
-                };
+                var attributes = new Dictionary<string, string[]>(existing.Attributes);
+                attributes["phoneNumber"] = new[] { user.PhoneNumber };
+                body["attributes"] = JObject.FromObject(attributes);
             }
 
             var url = KeycloakAdminURLBuilder.User(_baseURL, user.ID);
@@ -312,13 +311,10 @@ namespace TELTATRO.Identity.Client.Admin.Keycloak
 
         public async Task SetPhoneNumber(string userID, string phoneNumber)
         {
-            var body = new JObject
-            {
-                ["attributes"] = new JObject
-                {
-                    ["phoneNumber"] = new JArray(phoneNumber)
-                }
-            };
+            var user = await _userQueries.GetUser(userID);
+            var attributes = new Dictionary<string, string[]>(user.Attributes);
+            attributes["phoneNumber"] = new[] { phoneNumber };
+            var body = new JObject { ["attributes"] = JObject.FromObject(attributes) };
             var url = KeycloakAdminURLBuilder.User(_baseURL, userID);
             using var response = await PutJson(url, body);
 
