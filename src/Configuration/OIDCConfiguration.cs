@@ -114,8 +114,9 @@ namespace TELTATRO.Identity.Client.Configuration
 				if (realmsIndex >= 0 && realmsIndex + 1 < segments.Length)
 				{
 					string realm = segments[realmsIndex + 1];
-					// Construct <scheme>://<host>[:<port>]/admin/realms/<realm>
-					return $"{uri.Scheme}://{uri.Authority}/admin/realms/{realm}";
+					// Construct <scheme>://<host>[:<port>][/<base path>]/admin/realms/<realm>
+					string basePath = string.Concat(segments.Take(realmsIndex).Select(s => "/" + s));
+					return $"{uri.Scheme}://{uri.Authority}{basePath}/admin/realms/{realm}";
 				}
 			}
 
