@@ -63,7 +63,8 @@ namespace TELTATRO.Identity.Client.StartupExtensions
                     options.TokenValidationParameters = new TokenValidationParameters
                     {
                         ValidateIssuer = true,
-                        ValidateAudience = false,
+                        ValidateAudience = true,
+                        ValidAudience = oidcConfiguration.ClientID,
                         ValidateLifetime = true,
                         NameClaimType = "preferred_username",
                         RoleClaimType = "role"

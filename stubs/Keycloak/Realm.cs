@@ -56,6 +56,8 @@ public sealed class RealmClient
     /// <summary>Exact addresses, or prefixes ending in "*".</summary>
     public List<string> RedirectURIs { get; set; } = [];
     public bool AdminAPI { get; set; }
+    /// <summary>Client IDs its access tokens name as audience beside "account", as the provider's audience mappers add them.</summary>
+    public List<string> Audience { get; set; } = [];
 
     public bool AllowsRedirect(string uri) => RedirectURIs.Any(pattern =>
         pattern.EndsWith('*') ? uri.StartsWith(pattern[..^1], StringComparison.Ordinal) : uri == pattern);

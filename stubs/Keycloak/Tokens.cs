@@ -84,7 +84,7 @@ public sealed class Tokens
 
         var access = claims.DeepClone().AsObject();
         access["typ"] = "Bearer";
-        access["aud"] = "account";
+        access["aud"] = new JsonArray(client.Audience.Prepend("account").Select(a => (JsonNode)JsonValue.Create(a)!).ToArray());
         access["scope"] = scope ?? "profile email";
         access["realm_access"] = new JsonObject
         {

@@ -61,6 +61,8 @@ public sealed class ApiTests(StandIn standIn) : IClassFixture<StandIn>, IAsyncLi
         return new HttpClient { BaseAddress = new Uri(_apiURL), DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("Bearer", token) } };
     }
 
+    private record TokenAnswer(string Access_Token);
+
     private record WhoAmI(string Name, string Client, string Token, string[] Roles, string[] Tenants, string[] TenantIDs);
 
     [Fact]
@@ -77,6 +79,12 @@ public sealed class ApiTests(StandIn standIn) : IClassFixture<StandIn>, IAsyncLi
         using var anonymous = new HttpClient { BaseAddress = new Uri(_apiURL) };
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/whoami")).StatusCode);
         anonymous.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", alice.DefaultRequestHeaders.Authorization!.Parameter![..^4] + "AAAA");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/whoami")).StatusCode);
+
+        // A valid token the stand-in minted for a client whose audience is not this API's.
+        using var reports = await anonymous.PostAsync(standIn.Authority + "/protocol/openid-connect/token", new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["grant_type"] = "client_credentials", ["client_id"] = "b3-reports", ["client_secret"] = "reports-secret" }));
+        anonymous.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (await reports.Content.ReadFromJsonAsync<TokenAnswer>())!.Access_Token);
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/whoami")).StatusCode);
     }
 
