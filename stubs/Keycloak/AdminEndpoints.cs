@@ -17,8 +17,9 @@ internal static class AdminEndpoints
             if (request.Query["search"].ToString() is { Length: > 0 } search)
                 users = users.Where(u => new[] { u.Username, u.Email, u.FirstName, u.LastName }.Any(f => f?.Contains(search, StringComparison.OrdinalIgnoreCase) == true));
             if (request.Query["email"].ToString() is { Length: > 0 } email)
+                // As at the provider, an exact email match is case-sensitive.
                 users = request.Query["exact"] == "true"
-                    ? users.Where(u => string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase))
+                    ? users.Where(u => string.Equals(u.Email, email, StringComparison.Ordinal))
                     : users.Where(u => u.Email?.Contains(email, StringComparison.OrdinalIgnoreCase) == true);
             return List(Page(users, request).Select(UserRepresentation));
         }));

@@ -89,9 +89,9 @@ namespace TELTATRO.Identity.Client.Admin.Keycloak
             // email must be non-null. Surrounding whitespace is removed before both the query and
             // the comparison.
             var wanted = email.Trim();
-            //exact=true is matched case-sensitively, so capitalized variants ("User@x.com" for
-            //"user@x.com") slip through; re-check with OrdinalIgnoreCase, as every other read does.
-            var matches = await ReadUsers(KeycloakAdminURLBuilder.UsersByEmail(_baseURL, wanted, true), "CheckEmailForAdd");
+            //exact=true is matched case-sensitively and would miss capitalized variants ("User@x.com"
+            //for "user@x.com"), so search inexactly and pick the match with OrdinalIgnoreCase, as every other read does.
+            var matches = await ReadUsers(KeycloakAdminURLBuilder.UsersByEmail(_baseURL, wanted, false), "CheckEmailForAdd");
             var user = matches.FirstOrDefault(u => string.Equals(u.Email, wanted, StringComparison.OrdinalIgnoreCase));
 
             if (user == null)
