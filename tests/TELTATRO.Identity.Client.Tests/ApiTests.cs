@@ -11,6 +11,7 @@ using TELTATRO.Identity.Client.Admin;
 using TELTATRO.Identity.Client.Admin.Model;
 using TELTATRO.Identity.Client.AudienceGrant;
 using TELTATRO.Identity.Client.Authorization;
+using TELTATRO.Identity.Client.Configuration;
 using TELTATRO.Identity.Client.StartupExtensions;
 using TELTATRO.Identity.Client.Token;
 using TELTATRO.Identity.Client.TokenHandlers;
@@ -61,8 +62,6 @@ public sealed class ApiTests(StandIn standIn) : IClassFixture<StandIn>, IAsyncLi
         return new HttpClient { BaseAddress = new Uri(_apiURL), DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("Bearer", token) } };
     }
 
-    private record TokenAnswer(string Access_Token);
-
     private record WhoAmI(string Name, string Client, string Token, string[] Roles, string[] Tenants, string[] TenantIDs);
 
     [Fact]
@@ -82,9 +81,8 @@ public sealed class ApiTests(StandIn standIn) : IClassFixture<StandIn>, IAsyncLi
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/whoami")).StatusCode);
 
         // A valid token the stand-in minted for a client whose audience is not this API's.
-        using var reports = await anonymous.PostAsync(standIn.Authority + "/protocol/openid-connect/token", new FormUrlEncodedContent(new Dictionary<string, string>
-            { ["grant_type"] = "client_credentials", ["client_id"] = "b3-reports", ["client_secret"] = "reports-secret" }));
-        anonymous.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (await reports.Content.ReadFromJsonAsync<TokenAnswer>())!.Access_Token);
+        var reports = new ClientCredentialsTokenProvider(new OIDCConfiguration { Authority = standIn.Authority, ClientID = "b3-reports", ClientSecret = "reports-secret" });
+        anonymous.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await reports.GetAccessToken());
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/whoami")).StatusCode);
     }
 
