@@ -29,11 +29,11 @@ namespace TELTATRO.Identity.Client.Admin.Keycloak
 
             // description marks provenance only — the Organization name
             // carries no parent
-            var baseURL = KeycloakAdminURLBuilder.Organizations(_baseURL);
+            var url = KeycloakAdminURLBuilder.Organizations(_baseURL);
             // Name and alias are both the trimmed code. With parent "A" and code " B " the
             // description is "A->B", and with no parent it is empty.
             using var response = await _client.PostAsJsonAsync(
-                baseURL,
+                url,
                 new
                 {
                     name,
@@ -57,8 +57,8 @@ namespace TELTATRO.Identity.Client.Admin.Keycloak
             // instead.
             if (organizationID == null) return; // no Organization — nothing to delete
 
-            var baseURL = KeycloakAdminURLBuilder.Organization(_baseURL, organizationID);
-            using var request = new HttpRequestMessage(HttpMethod.Delete, baseURL);
+            var url = KeycloakAdminURLBuilder.Organization(_baseURL, organizationID);
+            using var request = new HttpRequestMessage(HttpMethod.Delete, url);
             using var response = await _client.SendAsync(request);
             // A failed delete throws with the response body in the message.
             if (!response.IsSuccessStatusCode)

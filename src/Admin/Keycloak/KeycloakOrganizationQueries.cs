@@ -33,15 +33,15 @@ namespace TELTATRO.Identity.Client.Admin.Keycloak
                     return null;
                 }
 
-                JArray pages = JsonConvert.DeserializeObject<JArray>(await response.Content.ReadAsStringAsync()) ?? new JArray();
-                if (pages.Count == 0) return null;
+                JArray page = JsonConvert.DeserializeObject<JArray>(await response.Content.ReadAsStringAsync()) ?? new JArray();
+                if (page.Count == 0) return null;
 
                 // Names that differ only in case are not told apart, so the first in result order
                 // wins.
-                JToken? match = pages.FirstOrDefault(o => o.Value<string>("name")?.Equals(organizationName, StringComparison.OrdinalIgnoreCase) ?? false);
+                JToken? match = page.FirstOrDefault(o => o.Value<string>("name")?.Equals(organizationName, StringComparison.OrdinalIgnoreCase) ?? false);
                 if (match != null) return match.Value<string>("id");
                 // A full page of 100 without a match means more may follow.
-                if (pages.Count < pageSize) return null; // last page
+                if (page.Count < pageSize) return null; // last page
 
                 first += pageSize;
             }

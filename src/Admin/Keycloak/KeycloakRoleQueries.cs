@@ -26,9 +26,9 @@ public partial class KeycloakRoleQueries : IIdentityRoleQueries, IIdentityCompos
     // ${role_*} defaults
     internal async Task<IdentityRole[]> GetRoles(bool includeDefaultRoles)
     {
-        var baseURL = KeycloakAdminURLBuilder.Roles(_baseURL);
+        var url = KeycloakAdminURLBuilder.Roles(_baseURL);
 
-        using var response = await _client.GetAsync(baseURL);
+        using var response = await _client.GetAsync(url);
         // The body is read before the status check so a failure log includes it.
         var responseContent = await response.Content.ReadAsStringAsync();
         EnsureSuccess(response, responseContent, "GetRoles");
@@ -50,14 +50,14 @@ public partial class KeycloakRoleQueries : IIdentityRoleQueries, IIdentityCompos
 
     /// <summary>Drops Keycloak's auto-created <c>${role_*}</c> default roles.</summary>
     internal static IEnumerable<IdentityRole> FilterDefaultKeycloakRoles(IEnumerable<IdentityRole> roles)
-        => roles.Where(ir => string.IsNullOrWhiteSpace(ir.Description) || !DefaultRolexRegex().IsMatch(ir.Description!));
+        => roles.Where(ir => string.IsNullOrWhiteSpace(ir.Description) || !DefaultRoleRegex().IsMatch(ir.Description!));
 
     /// <summary>
     /// The pattern is anchored, so the whole description must be the placeholder. "see ${role_x}"
     /// is kept, and "${role_}" does not match.
     /// </summary>
     [GeneratedRegex(@"^\$\{role_[^}]+\}$", RegexOptions.Compiled)]
-    private static partial Regex DefaultRolexRegex();
+    private static partial Regex DefaultRoleRegex();
 
     private readonly HttpClient _client;
     private readonly OIDCConfiguration _config;

@@ -165,8 +165,8 @@ namespace TELTATRO.Identity.Client.Admin.Keycloak
                 // fallback.
                 if (groupsResponse.IsSuccessStatusCode)
                 {
-                    var groupsObj = await groupsResponse.Content.ReadAsStringAsync();
-                    var groups = JsonConvert.DeserializeObject<JArray>(groupsObj) ?? new JArray();
+                    var groupsContent = await groupsResponse.Content.ReadAsStringAsync();
+                    var groups = JsonConvert.DeserializeObject<JArray>(groupsContent) ?? new JArray();
                     var first = groups.FirstOrDefault();
                     if (first != null)
                     {
