@@ -352,7 +352,6 @@ namespace TELTATRO.Identity.Client.StartupExtensions
 
             errorLogger.AddToSystemLog($"User '{context.Principal?.Identity?.Name}' logged in to tenant '{tenant.Code}'.  DataStoreName: {dataStoreConfig.Name}",
                 LogMetaData.None);
-            await Task.FromResult(0);
         }
 
         // ----------------------------------------------------------------

@@ -194,7 +194,7 @@ public partial class KeycloakRoleQueries : IIdentityRoleQueries, IIdentityCompos
             return null;
         }
 
-        JObject role = Newtonsoft.Json.Linq.JObject.Parse(await response.Content.ReadAsStringAsync());
+        JObject role = JObject.Parse(await response.Content.ReadAsStringAsync());
         return new IdentityRole
         {
             ID = role.Value<string>("id") ?? "",

@@ -96,8 +96,7 @@ namespace TELTATRO.Identity.Client.Admin.Keycloak
             {
                 var content = await response.Content.ReadAsStringAsync();
                 EnsureSuccess(response, content, nameof(GetUser));
-                var u = JObject.Parse(content);
-                return MapUserDetail(u);
+                return MapUserDetail(JObject.Parse(content));
             }
             finally
             {
@@ -172,8 +171,7 @@ namespace TELTATRO.Identity.Client.Admin.Keycloak
                     {
                         // The first group's name is taken as the tenant code. Any other groups are
                         // ignored.
-                        var name = first.Value<string>("name");
-                        return (true, name);
+                        return (true, first.Value<string>("name"));
                     }
                 }
 
