@@ -147,7 +147,7 @@ public sealed class GrantServiceAudienceUserCommands : IIdentityAudienceUserComm
       {
         errorLogger.AddToErrorLog($"Audience grant for user {userID} was not confirmed: {caught.Message}",
           LogMetaData.None);
-        return AudienceGrantOutcome.RoleGrantFailed;
+        return NotConfirmed;
       }
     }
   }
@@ -161,7 +161,7 @@ public sealed class GrantServiceAudienceUserCommands : IIdentityAudienceUserComm
     {
       errorLogger.AddToErrorLog($"Audience grant for user {userID} was refused: {(int)response.StatusCode} {response.StatusCode}",
         LogMetaData.None);
-      return AudienceGrantOutcome.RoleGrantFailed;
+      return NotConfirmed;
     }
 
     var body = await response.Content.ReadFromJsonAsync<AudienceGrantResponse>();
@@ -171,7 +171,7 @@ public sealed class GrantServiceAudienceUserCommands : IIdentityAudienceUserComm
     {
       errorLogger.AddToErrorLog($"Audience grant for user {userID} answered without an outcome",
         LogMetaData.None);
-      return AudienceGrantOutcome.RoleGrantFailed;
+      return NotConfirmed;
     }
 
     return body.Outcome;

@@ -85,14 +85,14 @@ internal static class SignInRefusalPageWriter
         string actionStyle = "btn btn-primary";
         if (content.Portal is not null)
         {
-            html.Append($"<a class=\"btn btn-primary\" href=\"{Encode(content.Portal.PortalURL)}\">Go to the {Encode(content.Portal.PortalName)}</a>\n");
+            html.Append($"<a class=\"btn btn-primary\" href=\"{Encode(content.Portal.PortalURL)}\">{SignInRefusalDefaults.PortalLinkPrefix}{Encode(content.Portal.PortalName)}</a>\n");
             actionStyle = "btn btn-outline-primary";
         }
         // A retry address replaces the sign-out form entirely, so the page offers either "Try
         // again" or "Sign out", never both.
         if (content.RetryAddress is not null)
         {
-            html.Append($"<a class=\"btn btn-primary\" href=\"{Encode(content.RetryAddress)}\">Try again</a>\n");
+            html.Append($"<a class=\"btn btn-primary\" href=\"{Encode(content.RetryAddress)}\">{SignInRefusalDefaults.TryAgainLabel}</a>\n");
         }
         else
         {
@@ -103,7 +103,7 @@ internal static class SignInRefusalPageWriter
             // The sign-out handler validates this antiforgery token before it signs anyone out.
             // Without the field, the post is sent back to the refusal page.
             html.Append($"<input type=\"hidden\" name=\"{Encode(content.AntiforgeryFieldName)}\" value=\"{Encode(content.AntiforgeryToken)}\">");
-            html.Append($"<button type=\"submit\" class=\"{actionStyle}\">Sign out</button></form>\n");
+            html.Append($"<button type=\"submit\" class=\"{actionStyle}\">{SignInRefusalDefaults.SignOutLabel}</button></form>\n");
         }
         html.Append(
             """
@@ -135,6 +135,6 @@ internal static class SignInRefusalPageWriter
         // With no audience name, the placeholder stays literally in the sentence.
         return audienceName is null
             ? encoded
-            : encoded.Replace("{AudienceName}", Encode(audienceName), StringComparison.Ordinal);
+            : encoded.Replace(SignInRefusalDefaults.AudienceNamePlaceholder, Encode(audienceName), StringComparison.Ordinal);
     }
 }
