@@ -7,7 +7,7 @@ namespace TELTATRO.Identity.Client.SignInRefusal;
 /// Renders the branded refusal page to a finished document. The page is composed of pre-encoded
 /// fragments and written as one string, so the document is the whole of a deterministic step - no
 /// Razor rendering step, no manual compilation output, and no behaviour that only exists after
-/// regeneration (ADR-007). Every value taken from configuration or from the request is HTML-encoded
+/// regeneration. Every value taken from configuration or from the request is HTML-encoded
 /// as it is composed in.
 /// </summary>
 internal static class SignInRefusalPageWriter
@@ -69,7 +69,7 @@ internal static class SignInRefusalPageWriter
         }
 
         // A padlock, anchoring the refusal in the body so the page prompts attention even in the
-        // viewport test (D-0.9.27.41-001) — not just the heading.
+        // viewport test — not just the heading.
         html.Append(LockIcon);
         html.Append('\n');
         html.Append($"<h1>{heading}</h1>\n");
@@ -97,7 +97,7 @@ internal static class SignInRefusalPageWriter
         else
         {
             // Full-width outside the sm breakpoint - a back-link at ~14px was too small to tap and not
-            // visually a button (D-0.9.27.41-004, -010); d-grid sizes it as one, toned down behind a
+            // visually a button; d-grid sizes it as one, toned down behind a
             // Portal option.
             html.Append($"<form method=\"post\" action=\"{Encode(content.SignOutAction)}\" class=\"d-grid\">");
             // The sign-out handler validates this antiforgery token before it signs anyone out.

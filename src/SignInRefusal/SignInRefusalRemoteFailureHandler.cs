@@ -95,7 +95,7 @@ internal static class SignInRefusalRemoteFailureHandler
         {
             return;
         }
-        // Best-effort (ADR-008: no failure user-visible): if this write fails - a closed response, an
+        // Best-effort (no failure is user-visible): if this write fails - a closed response, an
         // unserializable value - drop the hint rather than take the redirect to the refusal page down
         // with it. A stale chunk left behind by a failed write is bounded by the cookie's own lifetime.
         try

@@ -62,7 +62,7 @@ internal static class SignInRefusalSignOutHandler
         }
 
         // When the local configuration has no provider to send the user to - an application using the
-        // cookie journey without it (optional per ADR-016) - there is no round-trip to ask for, and the
+        // cookie journey without it - there is no round-trip to ask for, and the
         // local sign-out alone is the whole of the sign-out.
         string signedOutPath = SignInRefusalLocations.Local(context.Request, options.SignedOutRedirectPath);
         // Without an OpenIdConnect scheme there is no end-session request to make.
@@ -78,7 +78,7 @@ internal static class SignInRefusalSignOutHandler
         try
         {
             // A RedirectUri in the properties below overrides OpenIdConnectOptions.SignedOutRedirectUri
-            // and redirects to the signed-out page on end-session response (ADR-012).
+            // and redirects to the signed-out page on end-session response.
             await context.SignOutAsync(OpenIdConnectDefaults.AuthenticationScheme, new AuthenticationProperties { RedirectUri = signedOutPath });
         }
         catch (Exception signOutErrorCaught) when (!context.Response.HasStarted)

@@ -7,7 +7,7 @@ using TELTATRO.Identity.Client.StartupExtensions;
 
 namespace TELTATRO.Identity.Client.Tests;
 
-/// <summary>The admin jobs (J5 to J10) through AddB3IdentityAdmin against the stand-in.</summary>
+/// <summary>The admin queries and commands through AddB3IdentityAdmin against the stand-in.</summary>
 public class AdminTests(StandIn standIn) : IClassFixture<StandIn>
 {
     private readonly RecordingLogger _logger = new();

@@ -19,8 +19,8 @@ using TELTATRO.Identity.Client.TokenHandlers;
 namespace TELTATRO.Identity.Client.Tests;
 
 /// <summary>
-/// An API registered with AddB3ApiAuthentication (J1, J3), the authenticated HTTP clients that call it
-/// (J4), and the audience grant between a calling app and the identity app (J11).
+/// An API registered with AddB3ApiAuthentication, the authenticated HTTP clients that call it, and
+/// the audience grant between a calling app and the identity app (J11).
 /// </summary>
 public sealed class ApiTests(StandIn standIn) : IClassFixture<StandIn>, IAsyncLifetime
 {

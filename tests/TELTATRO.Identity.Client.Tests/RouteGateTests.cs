@@ -10,7 +10,7 @@ using TELTATRO.Identity.Client.StartupExtensions;
 
 namespace TELTATRO.Identity.Client.Tests;
 
-/// <summary>AudienceRouteGate (J13) rendered as a Blazor app renders it, behind AddB3SignInRefusal.</summary>
+/// <summary>AudienceRouteGate rendered as a Blazor app renders it, behind AddB3SignInRefusal.</summary>
 public class RouteGateTests
 {
     private class ProtectedPage : ComponentBase;

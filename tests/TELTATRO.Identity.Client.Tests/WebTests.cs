@@ -19,7 +19,7 @@ using TELTATRO.Identity.Client.Tenancy;
 namespace TELTATRO.Identity.Client.Tests;
 
 /// <summary>
-/// A web app registered with AddB3WebAuthentication and the sign-in refusal (J2, J12), signed in to
+/// A web app registered with AddB3WebAuthentication and the sign-in refusal, signed in to
 /// through a browser against the stand-in.
 /// </summary>
 public sealed class WebTests(StandIn standIn) : IClassFixture<StandIn>, IAsyncLifetime
