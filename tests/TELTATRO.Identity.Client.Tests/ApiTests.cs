@@ -20,7 +20,7 @@ namespace TELTATRO.Identity.Client.Tests;
 
 /// <summary>
 /// An API registered with AddB3ApiAuthentication, the authenticated HTTP clients that call it, and
-/// the audience grant between a calling app and the identity app (J11).
+/// the audience grant between a calling app and the identity app.
 /// </summary>
 public sealed class ApiTests(StandIn standIn) : IClassFixture<StandIn>, IAsyncLifetime
 {
