@@ -43,7 +43,7 @@ internal static class AdminEndpoints
                     user.RealmRoles.Add(defaults.Name);
                 Update(user, body);
                 realm.Users.Add(user);
-                return Results.Created($"{request.Scheme}://{request.Host}{request.PathBase}{request.Path}/{user.ID}", null);
+                return Created(request, user.ID);
             });
         });
 
@@ -140,7 +140,7 @@ internal static class AdminEndpoints
                     Enabled = body["enabled"]?.GetValue<bool>() ?? true
                 };
                 realm.Organizations.Add(organization);
-                return Results.Created($"{request.Scheme}://{request.Host}{request.PathBase}{request.Path}/{organization.ID}", null);
+                return Created(request, organization.ID);
             });
         });
 
@@ -164,7 +164,7 @@ internal static class AdminEndpoints
                 if (organization.Members.Contains(userID))
                     return Error(409, "User is already a member of the organization.");
                 organization.Members.Add(userID);
-                return Results.Created($"{request.Scheme}://{request.Host}{request.PathBase}{request.Path}/{userID}", null);
+                return Created(request, userID);
             });
         });
 
@@ -247,6 +247,10 @@ internal static class AdminEndpoints
     }
 
     private static IResult List(IEnumerable<JsonObject> items) => Results.Json(new JsonArray(items.ToArray<JsonNode>()));
+
+    /// <summary>201 naming the new item's address: the request's address and the item's ID.</summary>
+    private static IResult Created(HttpRequest request, string id) =>
+        Results.Created($"{request.Scheme}://{request.Host}{request.PathBase}{request.Path}/{id}", null);
 
     private static IResult Error(int status, string message) =>
         Results.Json(new JsonObject { ["errorMessage"] = message }, statusCode: status);

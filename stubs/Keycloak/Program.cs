@@ -43,7 +43,7 @@ public static class KeycloakStandIn
                 return ValueTask.FromResult<object?>(Results.Unauthorized());
             lock (realm.Sync)
             {
-                if (realm.Clients.FirstOrDefault(c => c.ClientID == grant.ClientID)?.AdminAPI != true)
+                if (realm.Client(grant.ClientID)?.AdminAPI != true)
                     return ValueTask.FromResult<object?>(Results.Json(new JsonObject { ["error"] = "unknown_error" }, statusCode: 403));
             }
             return next(context);
@@ -179,7 +179,7 @@ public static class KeycloakStandIn
             var hinted = string.IsNullOrEmpty(hint) ? null : tokens.IDToken(hint);
             RealmClient? client;
             lock (realm.Sync)
-                client = realm.Clients.FirstOrDefault(c => c.ClientID == (hinted?.ClientID ?? query["client_id"].ToString()));
+                client = realm.Client(hinted?.ClientID ?? query["client_id"].ToString());
             if (client == null)
                 return Results.Content("<!DOCTYPE html><p>Missing parameters: id_token_hint</p>", "text/html", statusCode: 400);
 
@@ -206,7 +206,7 @@ public static class KeycloakStandIn
             (id, secret) = (Uri.UnescapeDataString(pair[0]), Uri.UnescapeDataString(pair.ElementAtOrDefault(1) ?? ""));
         }
         lock (realm.Sync)
-            return realm.Clients.FirstOrDefault(c => c.ClientID == id && c.Secret == secret);
+            return realm.Client(id) is { } client && client.Secret == secret ? client : null;
     }
 
     private static IResult? AuthorizationRequestError(HttpRequest request, Realm realm)
@@ -214,7 +214,7 @@ public static class KeycloakStandIn
         var query = request.Query;
         RealmClient? client;
         lock (realm.Sync)
-            client = realm.Clients.FirstOrDefault(c => c.ClientID == query["client_id"]);
+            client = realm.Client(query["client_id"]);
         if (client == null)
             return Results.Content("<!DOCTYPE html><p>Client not found.</p>", "text/html", statusCode: 400);
         if (!client.AllowsRedirect(query["redirect_uri"].ToString()))

@@ -29,6 +29,7 @@ public sealed class Realm
         return realm;
     }
 
+    public RealmClient? Client(string? id) => Clients.FirstOrDefault(c => c.ClientID == id);
     public RealmUser? User(string id) => Users.FirstOrDefault(u => u.ID == id);
     public RealmRole? Role(string name) => Roles.FirstOrDefault(r => r.Name == name);
     public RealmRole? RoleByID(string id) => Roles.FirstOrDefault(r => r.ID == id);
